@@ -68,7 +68,7 @@ public sealed class FileTransferController:IDisposable{
   if(destination is null||generation!=_generation||_session!=offer.SessionId||_disposed){Interlocked.Exchange(ref _receiving,0);await TryCancel(offer.TransferId).ConfigureAwait(false);Report("Recepción cancelada");return;}
   // A recheck after the dialog or callback, since the session may have changed or the controller
   // been disposed while the user chose.
-  _incoming=new IncomingFile(offer,destination,overwrite:true);
+  _incoming=new IncomingFile(offer,destination,overwriteExisting:true);
   await _hub.InvokeAsync("RespondFile",offer.TransferId,true).ConfigureAwait(false);Report($"Recibiendo {offer.Name}",0,offer.Length);
  }
  async Task ChooseAndSendAsync(){
