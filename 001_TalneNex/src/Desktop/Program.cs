@@ -49,7 +49,7 @@ internal sealed class MainForm : LocalizedForm
     internal MainForm(Func<FileOffer, Task<string?>>? selectDestination = null)
     {
         _selectDestination = selectDestination;
-        Text = "TalneNex"; ClientSize = new(560, 340); Font = new("Segoe UI", 10); BackColor = Color.White; ForeColor = DialogStyle.Navy; StartPosition = FormStartPosition.CenterScreen;
+        Text = "TalneNex"; ClientSize = new(560, 420); Font = new("Segoe UI", 10); BackColor = Color.White; ForeColor = DialogStyle.Navy; StartPosition = FormStartPosition.CenterScreen;
         var agenda = DialogStyle.Button("Mis equipos"); agenda.Name = "Agenda";
         var settings = DialogStyle.Button("Configuración", false); settings.Name = "Settings";
         var actions = DialogStyle.Actions("MainActions", 2); actions.Controls.Add(agenda, 0, 0); actions.Controls.Add(settings, 1, 0);
