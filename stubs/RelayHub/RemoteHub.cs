@@ -40,7 +40,7 @@ public sealed class RemoteHub(RelayState state, ILogger<RemoteHub> log) : Hub
         }
     }
 
-    public LicenseStatus GetLicenseStatus() => Refused("Este equipo no tiene licencia de técnico. Recibir soporte no la necesita.");
+    public LicenseStatus GetLicenseStatus() => Refused("Este equipo no tiene licencia de técnico; para recibir soporte no hace falta.");
     public LicenseStatus BeginTechnicianTrial(string fingerprint) => Refused("No se pudo iniciar la prueba de 7 días en este equipo.");
     public LicenseStatus ActivateTechnicianLicense(string fingerprint, string key) =>
         Refused(string.IsNullOrWhiteSpace(key) ? "Ingresá una clave de licencia." : $"La clave {key} no es válida para este equipo.");
