@@ -298,8 +298,8 @@ sealed class AgendaDialog : LocalizedForm
     private void UpdateView()
     {
         _devicesTab.Primary=!_historyMode;_historyTab.Primary=_historyMode;_devicesTab.Invalidate();_historyTab.Invalidate();_tree.Visible=!_historyMode;_list.Visible=_historyMode;
-        _empty.Text=_historyMode?"Todavía no hay conexiones en el historial.":"Todavía no hay equipos guardados.";_empty.Visible=_historyMode?_data.History.Count==0:_peers.Count==0 && _data.Groups.Count==0;
-        if(_empty.Visible)_empty.BringToFront();else if(_historyMode)_list.BringToFront();else _tree.BringToFront();
+        _empty.Text=_historyMode?"Todavía no hay conexiones en el historial.":"Todavía no hay equipos guardados.";bool empty=_historyMode?_data.History.Count==0:_peers.Count==0 && _data.Groups.Count==0;_empty.Visible=empty;
+        if(empty)_empty.BringToFront();else if(_historyMode)_list.BringToFront();else _tree.BringToFront();
     }
     private void UpdateConnectionMode()
     {
