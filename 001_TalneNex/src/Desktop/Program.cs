@@ -112,12 +112,15 @@ internal sealed class MainForm : LocalizedForm
     {
         using var dialog = new SettingsDialog(_settings.ServerAddress, _settings.DeviceName);
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
+        // Only a new address or name needs a new connection; a language change alone keeps the session.
+        var changed = dialog.ServerAddress != _settings.ServerAddress || dialog.DisplayName != _settings.DeviceName;
         _settings = _settings with { ServerAddress = dialog.ServerAddress, DeviceName = dialog.DisplayName };
         _settings.Save();
         Localizer.Select(dialog.LanguageCode);
-        await Connect();
+        if (changed) await Connect();
     }
 
-    async Task Run(Func<Task> work) { try { await work(); } catch (Exception ex) { if (!IsDisposed) _status.Text = ex.Message; } }
+    // Server errors arrive as "HubException: " followed by the message; only the server's text is shown.
+    async Task Run(Func<Task> work) { try { await work(); } catch (Exception ex) { var server = ex.Message.IndexOf("HubException: ", StringComparison.Ordinal); if (!IsDisposed) _status.Text = server >= 0 ? ex.Message.Substring(server + 14) : ex.Message; } }
     void Ui(Func<Task> work) { if (!IsDisposed && IsHandleCreated) BeginInvoke(new Action(async () => await Run(work))); }
 }
