@@ -60,6 +60,8 @@ public class GameTests
         return h.SelectMany(a => h.Where(b => b != a && b.Split(' ')[2] == a.Split(' ')[2]).Select(b => 20 + V(a) + V(b))).DefaultIfEmpty(h.Max(V)).Max();
     }
     static string Card(GameRules g, string name) => g.Actions(g.Turn).Single(a => a.Label == name).Id;
+    // Pairs of a card of player 1 and one of player 2 that tie, or that do not.
+    static (string A, string B)[] Pairs(GameRules g, bool tied) => g.Hand(0).SelectMany(a => g.Hand(1).Where(b => Rank(a) == Rank(b) == tied).Select(b => (a, b))).ToArray();
 
     [Fact]
     public void TrucoTricksEnvidoTrucoAndMazo()
@@ -94,5 +96,12 @@ public class GameTests
         var m = Play("Truco argentino", "mazo");
         Assert.Equal("Jugador 1 se fue al mazo: +1 para jugador 2. Puntos: 0 a 1.", m.Status); Assert.Equal(1, m.Turn);
         m.Move(1, "truco"); m.Move(0, "quiero"); m.Move(1, "mazo"); Assert.EndsWith("+2 para jugador 1. Puntos: 2 a 1.", m.Status);
+        // A tied first trick (parda) is decided by the second.
+        var p = Enumerable.Range(0, 200).Select(_ => GameRules.Create("Truco argentino")).First(x => Pairs(x, true).Length > 0);
+        var (t0, t1) = Pairs(p, true)[0]; p.Move(0, Card(p, t0)); p.Move(1, Card(p, t1));
+        Assert.StartsWith("Baza parda.", p.Status); Assert.Equal(0, p.Turn);
+        var (s0, s1) = Pairs(p, false)[0]; p.Move(0, Card(p, s0)); p.Move(1, Card(p, s1));
+        int h = Rank(s0) < Rank(s1) ? 1 : 2;
+        Assert.Equal($"Jugador {h} gana la mano: +1. Puntos: {(h == 1 ? 1 : 0)} a {(h == 2 ? 1 : 0)}.", p.Status);
     }
 }
