@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using Avalonia;
 using Avalonia.Controls;
@@ -147,11 +146,9 @@ public sealed class MacTests
     // The requester's part, behind the licence check: a plain HubConnection with a device token.
     static async Task<(HubConnection, ConcurrentQueue<object>)> Request(string url, string id)
     {
-        var secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)); var got = new ConcurrentQueue<object>();
-        var hub = new HubConnectionBuilder().WithUrl(url, o => o.AccessTokenProvider = new DeviceTokenClient(url, secret).GetTokenAsync!).Build();
+        var got = new ConcurrentQueue<object>(); var (hub, _) = await RelayDevice.ConnectAsync(url, "Técnico de prueba");
         hub.On<PeerSessionState>("PeerSessionChanged", got.Enqueue); hub.On<PeerFrame>("PeerFrameReceived", got.Enqueue);
         hub.On<PeerInput>("PeerInputReceived", got.Enqueue); hub.On<ScreenSwitchRequest>("ScreenSwitchRequested", got.Enqueue); hub.On<string>("SessionEnded", got.Enqueue);
-        await hub.StartAsync(); await hub.InvokeAsync<string>("RegisterDevice", secret, "Técnico de prueba", "desktop");
         await hub.InvokeAsync("RequestPeerAccess", id.Replace(" ", ""));
         return (hub, got);
     }

@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using Microsoft.AspNetCore.SignalR.Client;
 using TalneNex.Desktop;
 using TalneNex.Shared;
+using TalneNex.Tests;
 
 namespace TalneNex.Windows.Tests;
 
@@ -106,10 +107,7 @@ public class StartTests(Relay relay) : UserData, IClassFixture<Relay>
 
     HubConnection Device(string name, out string code)
     {
-        var secret = Hex(Guid.NewGuid().ToByteArray()) + Hex(Guid.NewGuid().ToByteArray());
-        var hub = new HubConnectionBuilder().WithUrl(relay.Url, o => o.AccessTokenProvider = new DeviceTokenClient(relay.Url, secret).GetTokenAsync).Build();
-        Pump(hub.StartAsync());
-        code = Pump(hub.InvokeAsync<string>("RegisterDevice", secret, name, "desktop"));
+        (var hub, code) = Pump(RelayDevice.ConnectAsync(relay.Url, name));
         return hub;
     }
 
