@@ -40,7 +40,7 @@ public class StartTests(Relay relay) : UserData, IClassFixture<Relay>
         var destination = Path.Combine(Dir, "recibido.bin");
         var offered = new List<string>();
         var code = Start(offer => { offered.Add(offer.Name); return Task.FromResult<string?>(destination); }).Code;
-        var other = Device("Soporte", out _);
+        var (other, _) = Pump(RelayDevice.ConnectAsync(relay.Url, "Soporte"));
         var session = new TaskCompletionSource<PeerSessionState>(); var events = new List<string>();
         other.On<PeerSessionState>("PeerSessionChanged", s => session.TrySetResult(s));
         foreach (var name in new[] { "FileAccepted", "FileSaved", "FileCancelled" }) other.On<string>(name, id => { lock (events) events.Add(name + ":" + id); });
@@ -81,7 +81,7 @@ public class StartTests(Relay relay) : UserData, IClassFixture<Relay>
     public void AgendaConnectStopsAtTheLicenceRefusalAndRecordsNoVisit()
     {
         var (form, _) = Start();
-        var target = Device("Casa", out var code);
+        var (target, code) = Pump(RelayDevice.ConnectAsync(relay.Url, "Casa"));
         var asked = false; target.On<string, string>("ConnectionRequested", (_, _) => asked = true);
         Pump(form.ConnectTo(new SavedPeer("Casa", code, "")));
         Assert.Equal(["TalneNex"], _boxes);
@@ -103,12 +103,6 @@ public class StartTests(Relay relay) : UserData, IClassFixture<Relay>
         Pump(() => id.Text.Length == 11);
         Assert.Equal("Listo para conectar", UserData.Find<Label>(form, "ConnectionStatus").Text);
         return (form, id.Text.Replace(" ", ""));
-    }
-
-    HubConnection Device(string name, out string code)
-    {
-        (var hub, code) = Pump(RelayDevice.ConnectAsync(relay.Url, name));
-        return hub;
     }
 
     static string Hex(byte[] bytes) => string.Concat(bytes.Select(b => b.ToString("x2")));
