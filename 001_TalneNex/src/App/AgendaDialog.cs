@@ -357,7 +357,7 @@ sealed class AgendaDialog : LocalizedForm
     }
     private void DrawNode(object? sender,DrawTreeNodeEventArgs e)
     {
-        var node=e.Node;if(node==null)return;
+        var node=e.Node;if(node==null||e.Bounds.IsEmpty)return;
         // The fill extends to the control's right edge rather than the text bounds, so the
         // highlight spans the full row. The width is clamped at 0 for narrow or scrolled trees.
         var bounds=new Rectangle(e.Bounds.X,e.Bounds.Y,Math.Max(0,_tree.ClientSize.Width-e.Bounds.X),e.Bounds.Height);
