@@ -1,7 +1,7 @@
 /* Stand-in of the macOS device layer of TalneNex for Linux (not the product's library): permissions are
    reported as granted, the identity is a random secret and fingerprint kept in $HOME/.talnenex-identity,
    capture sends JPEGs of the X display's root window, input commands are printed to stderr.
-   Built by 001_TalneNex/src/Mac/TalneNex.Mac.csproj: gcc -shared -fPIC -o libTalneNexNative.so talnenex_native.c -ljpeg -lX11 -lpthread */
+   Built by src/TalneNex.Mac/TalneNex.Mac.csproj: gcc -shared -fPIC -o libTalneNexNative.so talnenex_native.c -ljpeg -lX11 -lpthread */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
