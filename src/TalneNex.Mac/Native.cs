@@ -28,7 +28,7 @@ internal static class Native
     [DllImport(Library, EntryPoint = "tn_apply")] private static extern void NativeApply([MarshalAs(UnmanagedType.LPUTF8Str)] string type, int x, int y, [MarshalAs(UnmanagedType.LPUTF8Str)] string? button, int keyCode, int isDown);
 
     /// <summary>This device's secret and fingerprint, 64 hex characters each, kept between runs.</summary>
-    internal static (string Code, string Password) Identity()
+    internal static (string Secret, string Fingerprint) Identity()
     {
         byte[] secret = new byte[64], fingerprint = new byte[64];
         if (NativeIdentity(secret, fingerprint) != 0) throw new InvalidOperationException("No se pudo leer la identidad de este equipo.");
