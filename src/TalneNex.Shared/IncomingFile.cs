@@ -17,7 +17,7 @@ public sealed class IncomingFile:IDisposable
     {
         // Blocks must arrive strictly in order, 1 to 131072 bytes each, and never exceed the
         // offered length.
-        if(_disposed||offset!=Received||data.Length is<=0 or>128*1024||Received+data.Length>Offer.Length)throw new IOException("Bloque fuera de orden o tamaño incorrecto.");
+        if(_disposed||offset!=Received||data.Length is<=0 or>FileProtocol.ChunkSize||Received+data.Length>Offer.Length)throw new IOException("Bloque fuera de orden o tamaño incorrecto.");
         _stream.Write(data);_hash.AppendData(data);Received+=data.Length;
     }
     public void Complete(string expectedHash)

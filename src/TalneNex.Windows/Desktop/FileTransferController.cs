@@ -58,7 +58,7 @@ public sealed class FileTransferController:IDisposable{
  /// cancel and the partial file is cleaned up, and the loop keeps running. Once the writer is
  /// completed, a final cleanup runs.
  /// </summary>
- async Task ReceiveOffer(FileOffer offer){if(_session!=offer.SessionId||_receiving!=0||_outgoing is not null||!FileProtocol.IsSafeName(offer.Name)||offer.Length<0||offer.Length>2147483648){await TryCancel(offer.TransferId).ConfigureAwait(false);return;}var generation=_generation;Interlocked.Exchange(ref _receiving,1);Report($"Archivo ofrecido: {offer.Name}");
+ async Task ReceiveOffer(FileOffer offer){if(_session!=offer.SessionId||_receiving!=0||_outgoing is not null||!FileProtocol.IsSafeName(offer.Name)||offer.Length<0||offer.Length>FileProtocol.MaxFileSize){await TryCancel(offer.TransferId).ConfigureAwait(false);return;}var generation=_generation;Interlocked.Exchange(ref _receiving,1);Report($"Archivo ofrecido: {offer.Name}");
   // An offer is refused if any transfer is already active in either direction, if the name is not
   // safe, or if the length is negative or over 2147483648 bytes (2 GiB). The generation is
   // captured so that a session ending while the save dialog is open can be detected.
@@ -87,7 +87,7 @@ public sealed class FileTransferController:IDisposable{
   // mid-send.
   var session=_session??throw new OperationCanceledException();
   using var file=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read,128*1024,true);
-  if(file.Length>2147483648)throw new IOException("El máximo por archivo es 2 GB.");
+  if(file.Length>FileProtocol.MaxFileSize)throw new IOException("El máximo por archivo es 2 GB.");
   using var hash=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
   var outgoing=new Outgoing(Guid.NewGuid().ToString("N"));
   _outgoing=outgoing;var token=outgoing.Cancellation.Token;
@@ -96,7 +96,7 @@ public sealed class FileTransferController:IDisposable{
    await _hub.InvokeAsync("OfferFile",new FileOffer(session,outgoing.Id,Path.GetFileName(path),file.Length),token).ConfigureAwait(false);
    // The receiver has 2 minutes to accept before the send fails with a timeout.
    await outgoing.Accepted.Task.WaitAsync(TimeSpan.FromMinutes(2),token).ConfigureAwait(false);
-   var buffer=new byte[128*1024];long sent=0;int count;
+   var buffer=new byte[FileProtocol.ChunkSize];long sent=0;int count;
    while((count=await file.ReadAsync(buffer,token).ConfigureAwait(false))>0){
     hash.AppendData(buffer,0,count);
     await _hub.InvokeAsync("SendFileChunk",outgoing.Id,sent,buffer[..count],token).ConfigureAwait(false);
