@@ -153,7 +153,7 @@ sealed class AgendaDialog : LocalizedForm
         _list.SelectionChanged += (_, _) => { if(!_rebuilding)LoadPeer(CurrentPeer()); };
         _list.CellDoubleClick += (_, e) => { if(e.RowIndex>=0 && _list.Rows[e.RowIndex].Tag is SavedPeer peer){LoadPeer(peer);Connect();} };
         _list.KeyDown += (_, e) => { if(e.KeyCode==Keys.Enter && CurrentPeer() is SavedPeer peer){e.Handled=e.SuppressKeyPress=true;LoadPeer(peer);Connect();} };
-        _refresh!.Click += async (_, _) => { try { RefreshList(_editingCode); await RefreshPresenceAsync(); } catch (Exception ex) { Error(ex.Message); } };
+        _refresh.Click += async (_, _) => { try { RefreshList(_editingCode); await RefreshPresenceAsync(); } catch (Exception ex) { Error(ex.Message); } };
         _poll.Tick += async (_, _) => await RefreshPresenceAsync();
         save.Click += (_, _) => { try { var peer=Read(false);_store.SavePeer(peer);RefreshList(peer.Code);_status.ForeColor=Color.FromArgb(25,124,81);_status.Text="Equipo guardado.";_=RefreshPresenceAsync(); } catch(Exception ex){Error(ex.Message);} };
         _remove.Click += (_, _) => { try { var code=_editingCode;if(code!=null){_store.RemovePeer(code);RefreshList();} } catch(Exception ex){Error(ex.Message);} };
