@@ -346,7 +346,7 @@ sealed class AgendaDialog : LocalizedForm
         }
         finally{_tree.EndUpdate();}
     }
-    private static string FormatCode(string code)=>code.Length==9?$"{code[..3]} {code[3..6]} {code[6..]}":code;
+    internal static string FormatCode(string code)=>code.Length==9?$"{code[..3]} {code[3..6]} {code[6..]}":code;
     private void UpdateTreePresence()
     {
         // Node text carries name, code and status for tooltips and accessibility. DrawNode paints

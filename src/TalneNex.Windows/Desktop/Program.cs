@@ -81,7 +81,7 @@ internal sealed class MainForm : LocalizedForm
         hub.On<string>("AccessDenied", _ => Ended("La otra persona no aceptó la conexión."));
         await hub.StartAsync();
         var code = await hub.InvokeAsync<string>("RegisterDevice", settings.Secret, settings.DeviceName, "desktop");
-        _id.Text = code.Length == 9 ? $"{code[..3]} {code[3..6]} {code[6..]}" : code;
+        _id.Text = AgendaDialog.FormatCode(code);
         _status.Text = "Listo para conectar";
 
         void Ended(string message) { files.SetSession(null); _history.Reset(); Ui(() => { _status.Text = message; return Task.CompletedTask; }); }
